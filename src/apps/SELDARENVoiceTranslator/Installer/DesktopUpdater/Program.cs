@@ -54,7 +54,6 @@ internal static class Program
                 throw new InvalidOperationException($"Windows Installer returned error {installer.ExitCode}.");
 
             SetStatus(form, "Update complete. Restarting SELDAREN Voice Translator…");
-            Application.DoEvents();
             Thread.Sleep(600);
             Process.Start(new ProcessStartInfo(Path.Combine(installDirectory, relaunchExecutable))
             {
